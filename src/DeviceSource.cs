@@ -8,4 +8,4 @@ public sealed record DeviceSource(
     string Name,
     Transport Transport,
     TimeSpan Timeout,
-    Func<CancellationToken, Task<IReadOnlyList<FoundDevice>>> Find);
+    Func<CancellationToken, Task<IReadOnlyList<RawDevice>>> Find);

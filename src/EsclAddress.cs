@@ -51,9 +51,9 @@ public static class EsclAddress
 
         return port switch
         {
-            443 => [ Of("", host, 443), Of("", host, 443) ],
-            { } typedPort => [ Of("", host, typedPort), Of("", host, typedPort) ],
-            null => [ Of("", host, 443), Of("", host, 80), Of("", host, 8080), Of("", host, 9096) ]
+            443 => [ Of("https", host, 443), Of("http", host, 443) ],
+            { } typedPort => [ Of("http", host, typedPort), Of("https", host, typedPort) ],
+            null => [ Of("https", host, 443), Of("http", host, 80), Of("http", host, 8080), Of("http", host, 9096) ]
         };
     }
 

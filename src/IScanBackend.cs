@@ -48,6 +48,6 @@ public static class ScanBackendExtensions
 }
 
 /// <summary>
-/// One device discovered, with the key it is told apart by.
+/// One device discovered, with the key it is told apart by; WIA and TWAIN devices have none.
 /// </summary>
-public sealed record FoundDevice(string Id, string Name, string Key);
+public sealed record RawDevice(string Id, string Name, string? Key = null);

@@ -3,34 +3,44 @@ using System.Text.Json.Serialization;
 namespace ZentaRio.Bridge;
 
 /// <summary>
-/// The JSON converter on each enum writes the member name as the wire string, so renaming a member
-/// changes the protocol. The lowercase names are what clients send and receive.
+/// The LowerEnum converters ProtocolJson registers write each member's camel-case name as the wire
+/// string, so renaming a member changes the protocol. The lowercase names are what clients send and receive.
 /// </summary>
-[JsonConverter(typeof(JsonStringEnumConverter<DeviceType>))]
-public enum DeviceType { WIA, TWAIN, SANE, ESCL }
+[JsonConverter(typeof(JsonStringEnumConverter<Transport>))]
+public enum Transport { WIA, TWAIN, SANE, ESCL }
 
 [JsonConverter(typeof(JsonStringEnumConverter<Source>))]
-public enum Source { auto, flatbed, feeder }
+public enum Source { Auto, Flatbed, Feeder }
 
 [JsonConverter(typeof(JsonStringEnumConverter<Preset>))]
-public enum Preset { single, batch }
+public enum Preset { Single, Batch }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ColorMode>))]
-public enum ColorMode { color, gray, bw }
+public enum ColorMode { Color, Gray, Bw }
 
 [JsonConverter(typeof(JsonStringEnumConverter<FeederState>))]
-public enum FeederState { empty, loaded, unknown }
+public enum FeederState { Empty, Loaded, Unknown, Jam }
 
 [JsonConverter(typeof(JsonStringEnumConverter<ExportFormat>))]
-public enum ExportFormat { Pdf, Jpeg, Png, Tiff }
+public enum ExportFormat { Pdf, Jpg, Png, Tiff }
 
 /// <summary>
 /// Unlike Source, this has no auto, because a result reports the source that was actually used.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<ResolvedSource>))]
-public enum ResolvedSource { flatbed, feeder }
+public enum ResolvedSource { Flatbed, Feeder }
 
-public record Device(string id, string name, string address, DeviceType type);
+/// <summary>How a device is reached.</summary>
+public enum Connection { Network, Usb }
+
+/// <summary>
+/// Why a request failed; on the wire in screaming snake case (<c>NO_DEVICE</c>) through ScreamingEnum.
+/// </summary>
+public enum ErrorCode
+{
+    Internal, DeviceBusy, NoDevice, PaperJam, FeederEmpty, NeedsSetup, Cancelled, NoPages, SaveFailed,
+    MailUnavailable, ProtocolTimeout
+}
 
 public sealed record Capabilities(bool Flatbed, bool Feeder, bool Duplex);
 

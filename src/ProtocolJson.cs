@@ -7,6 +7,10 @@ namespace ZentaRio.Bridge
     // ---------------------------------------------------------------------
     // JSON source context (AOT-safe; every wire type is registered here)
     // ---------------------------------------------------------------------
+    /// <summary>
+    /// The JSON used on the wire, known at build time so Native AOT does not need reflection.
+    /// Members are written in camel case, enums in lower case and error codes in screaming case.
+    /// </summary>
     [JsonSourceGenerationOptions(
         PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,

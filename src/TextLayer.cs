@@ -36,7 +36,7 @@ public sealed class TextLayer : IOcrEngine
 
     public OcrParams Params { get; }
 
-    public string Summary => FormattableString.Invariant(
+    public string Summary => string.Create(System.Globalization.CultureInfo.InvariantCulture,
         $"text read on {_pagesWithText} of {_pages} page(s) ({_recognizer.Language}, {_words} words, " +
         $"{TimeSpan.FromTicks(Interlocked.Read(ref _ticks)).TotalSeconds:0.0} s of reading" +
         $"{(_failed > 0 ? $", {_failed} could not be read" : "")})");
