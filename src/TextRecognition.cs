@@ -18,3 +18,19 @@ public static class TextRecognizers
         return null;
     }
 }
+
+/// <summary>Reads the words in a picture of a page.</summary>
+public interface ITextRecognizer
+{
+    /// <summary>The BCP-47 tag of the language it reads, such as <c>de-DE</c>.</summary>
+    string Language { get; }
+
+    /// <summary>The longest side, in pixels, of a picture it reads.</summary>
+    int LargestSide { get; }
+
+    /// <summary>
+    /// The lines of words in a picture of one byte of gray a pixel, in that picture's pixels; Turned
+    /// is the text's angle in degrees.
+    /// </summary>
+    IReadOnlyList<LineOnPage> Read(byte[] gray, int width, int height, CancellationToken ct);
+}
