@@ -7,45 +7,37 @@ public class DeviceException : Exception
 {
     public DeviceException() { }
     public DeviceException(string message) : base(message) { }
-    public DeviceException(string message, Exception innerException) : base(message, innerException) { }
 }
 
 public class DevicePaperJamException : DeviceException
 {
     public DevicePaperJamException() : base("the paper is jammed") { }
-    public DevicePaperJamException(string message) : base(message) { }
 }
 
 public class DeviceFeederEmptyException : DeviceException
 {
     public DeviceFeederEmptyException() : base("the feeder is empty") { }
-    public DeviceFeederEmptyException(string message) : base(message) { }
 }
 
 public class DeviceOfflineException : DeviceException
 {
     public DeviceOfflineException() : base("the scanner is offline") { }
-    public DeviceOfflineException(string message) : base(message) { }
 }
 
 public class DeviceNotFoundException : DeviceException
 {
-    public DeviceNotFoundException() : base("the scanner was not found") { }
     public DeviceNotFoundException(string message) : base(message) { }
 }
 
 /// <summary>The driver failed, not the scanner.</summary>
 public class ScanDriverException : Exception
 {
-    public ScanDriverException() { }
-    public ScanDriverException(string message) : base(message) { }
     public ScanDriverException(string message, Exception innerException) : base(message, innerException) { }
 }
 
 /// <summary>The driver failed in a way it does not name; the cause is the inner exception.</summary>
 public class ScanDriverUnknownException : ScanDriverException
 {
-    public ScanDriverUnknownException() : base("the scan driver failed") { }
     public ScanDriverUnknownException(Exception innerException) : base("the scan driver failed", innerException) { }
     public ScanDriverUnknownException(string message, Exception innerException) : base(message, innerException) { }
 }

@@ -8,7 +8,6 @@ using NAPS2.Scan;
 using NAPS2.Util;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using SkiaSharp;
 
 namespace NAPS2.Pdf;
 
@@ -79,15 +78,11 @@ public class PdfExporter(ScanningContext context)
     private static void AddPage(PdfDocument document, byte[] jpeg, OcrResult? text)
     {
         (float dpiX, float dpiY) = Jfif.DensityOf(jpeg) ?? (72, 72);
-        SKImageInfo pixels;
-        using (SKData data = SKData.CreateCopy(jpeg))
-        using (SKCodec codec = SKCodec.Create(data))
-            pixels = codec.Info;
-        double width = pixels.Width / dpiX * 72, height = pixels.Height / dpiY * 72;
+        using XImage picture = XImage.FromStream(new MemoryStream(jpeg));
+        double width = picture.PixelWidth / dpiX * 72, height = picture.PixelHeight / dpiY * 72;
         PdfPage page = document.AddPage();
         page.Width = XUnit.FromPoint(width);
         page.Height = XUnit.FromPoint(height);
-        using (XImage picture = XImage.FromStream(new MemoryStream(jpeg)))
         using (XGraphics graphics = XGraphics.FromPdfPage(page))
             graphics.DrawImage(picture, 0, 0, width, height);
         if (text is { Words.Count: > 0, PageBounds: { w: > 0, h: > 0 } })

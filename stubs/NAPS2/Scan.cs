@@ -16,9 +16,6 @@ public class ScanningContext(ImageContext imageContext) : IDisposable
     public IOcrEngine? OcrEngine { get; set; }
     public ILogger Logger { get; set; } = NullLogger.Instance;
 
-    /// <summary>Whether the 32-bit worker was set up; the stand-in starts none.</summary>
-    internal bool WorkerSetUp { get; set; }
-
     public void Dispose() { }
 }
 
@@ -26,11 +23,10 @@ public static class ScanningContextExtensions
 {
     /// <summary>
     /// Sets up the 32-bit worker TWAIN is asked through. The stand-in starts no worker: it only
-    /// notes that it was asked, since its TWAIN lists no scanner anyway.
+    /// logs that it was asked, since its TWAIN lists no scanner anyway.
     /// </summary>
     public static void SetUpWin32Worker(this ScanningContext context)
     {
-        context.WorkerSetUp = true;
         context.Logger.LogDebug("win32 worker set up (the stand-in starts none; TWAIN lists no scanner)");
     }
 }
