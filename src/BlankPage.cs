@@ -44,14 +44,14 @@ public sealed record PageGrid(byte[] Cells, int Width, int Height, double CellMm
         var green = raw.gOff;
         var blue = raw.bOff;
         var inCell = cell * cell;
-        for (var grid = 0; grid < height; grid++)
+        for (var cellRow = 0; cellRow < height; cellRow++)
         {
             // Sums are built up over the cell's pixel lines and must start from zero for each new
             // row of cells.
             Array.Clear(sum);
             for (var line = 0; line < cell; line++)
             {
-                var y = grid * cell + line;
+                var y = cellRow * cell + line;
                 System.Runtime.InteropServices.Marshal.Copy(
                     raw.safePtr + (raw.invertY ? raw.h - 1 - y : y) * raw.stride,
                     row, 0, row.Length);
@@ -69,14 +69,14 @@ public sealed record PageGrid(byte[] Cells, int Width, int Height, double CellMm
                     sum[column] += darkest;
                 }
             }
-            var y0 = grid * width;
+            var rowStart = cellRow * width;
             for (var column = 0; column < width; column++)
             {
                 // Integer division rounds the mean tone down.
                 var light = sum[column] / inCell;
                 // Tones are turned so that higher always means lighter, whichever colour space the
                 // scan uses.
-                cells[y0 + column] = (byte)(raw.invertColorSpace ? 255 - light : light);
+                cells[rowStart + column] = (byte)(raw.invertColorSpace ? 255 - light : light);
             }
         }
         // Cell size in millimetres, taken from the dpi actually used. At 300 dpi with 3-pixel
@@ -140,10 +140,10 @@ public static class BlankPage
 
     public static bool IsBlank(PageGrid page)
     {
-        if (page.Paper() is not { } written) return false;
+        if (page.Paper() is not { } paper) return false;
         // For paper at 240 the step is max(8, 13) = 13, so cells below 227 are dark. For paper at
         // 130 the step is max(8, 7) = 8.
-        var darkest = written - Math.Max(8, written / PaperPerMarkStep);
+        var darkest = paper - Math.Max(8, paper / PaperPerMarkStep);
         // At 0.254 mm cells, 15 mm rounds up to 60 cells.
         var edge = (int)Math.Ceiling(EdgeMm / page.CellMm);
         var groups = Groups(page, darkest, edge);
@@ -154,7 +154,7 @@ public static class BlankPage
             // A group touching the border and kept within the edge band is
             // the scan's edge, unless it encloses lighter cells.
             if (group.AtBorder && !group.Inside &&
-                !HasLightInside(page, group, Math.Min(darkest, (group.Tone + written) / 2), edge))
+                !HasLightInside(page, group, Math.Min(darkest, (group.Tone + paper) / 2), edge))
                 continue;
             var small = group.Cells <= SpeckCells &&
                 Math.Max(group.Wide, group.High) * page.CellMm <= SpeckMm;
@@ -324,10 +324,10 @@ public static class BlankPage
                     var (x, y) = open.Pop();
                     count++;
                     // A light region that reaches outside the group's own bounds is not enclosed.
-                    var inside = x < group.Left || x > group.Right || y < group.Top || y > group.Bottom;
+                    var outside = x < group.Left || x > group.Right || y < group.Top || y > group.Bottom;
                     var border = x == 0 || y == 0 || x == width - 1 || y == height - 1;
                     var held = x >= edge && y >= edge && x < width - edge && y < height - edge;
-                    enclosed &= !inside && !border && !held;
+                    enclosed &= !outside && !border && !held;
                     // Cells in the inner area end the fill there and already rule out enclosure.
                     // The fill does not spread into them.
                     if (held) continue;
@@ -349,13 +349,13 @@ public static class BlankPage
     private static bool LieCloseTogether(List<Group> specks, PageGrid page)
     {
         // At 0.254 mm cells, an 8 mm patch is 31 cells.
-        var cell = Math.Max(1, (int)Math.Round(PatchMm / page.CellMm));
+        var patch = Math.Max(1, (int)Math.Round(PatchMm / page.CellMm));
         // The extra patch in each direction covers the partial patch at the right and bottom.
-        var across = page.Width / cell + 1;
-        var down = page.Height / cell + 1;
+        var across = page.Width / patch + 1;
+        var down = page.Height / patch + 1;
         var counts = new int[across * down];
         foreach (var speck in specks)
-            counts[speck.Top / cell * across + speck.Left / cell]++;
+            counts[speck.Top / patch * across + speck.Left / patch]++;
         for (var row = 0; row < down; row++)
             for (var column = 0; column < across; column++)
             {

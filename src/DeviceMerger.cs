@@ -74,8 +74,8 @@ public static partial class DeviceMerger
             }
         }
 
-        var listedWiaLan = Distinct(wia).ToList();
-        foreach (RawDevice device in listedWiaLan)
+        var wiaDevices = Distinct(wia).ToList();
+        foreach (RawDevice device in wiaDevices)
         {
             string key = MatchKey(WithoutLan(device.Name));
             // A WIA device with an empty key cannot be matched and is always offered.
@@ -87,12 +87,12 @@ public static partial class DeviceMerger
 
         // This uses raw names of every eSCL and WIA device, including WIA devices that were
         // skipped, so a TWAIN driver also matches a hidden WIA twin.
-        var devicesListed = esclDevices.Concat(listedWiaLan).Select(device => device.Name).ToList();
-        List<string> modelKeysListed = devicesListed.Select(ModelKey).Where(key => key.Length > 0).ToList();
+        var namesListed = esclDevices.Concat(wiaDevices).Select(device => device.Name).ToList();
+        List<string> modelKeysListed = namesListed.Select(ModelKey).Where(key => key.Length > 0).ToList();
 
         // A TWAIN driver whose printer is already listed by eSCL or WIA is
         // skipped; only the remaining drivers are offered.
-        var devicesListedByNaps2 = devices.Select(device => device.Name).ToList();
+        var namesOffered = devices.Select(device => device.Name).ToList();
         foreach (RawDevice device in Distinct(twain))
         {
             if (modelKeysListed.Any(other => IsTwainNameOf(device.Name, other)))
@@ -100,12 +100,12 @@ public static partial class DeviceMerger
                 continue;
             }
 
-            if (devicesListed.Any(other => NamesEveryWordOf(device.Name, other)))
+            if (namesListed.Any(other => NamesEveryWordOf(device.Name, other)))
             {
                 continue; // A listed scanner already names the driver's every word — this is its twin speaking.
             }
 
-            if (IsDriverOfTheOnlyScannerOfItsMaker(device.Name, devicesListedByNaps2))
+            if (IsDriverOfTheOnlyScannerOfItsMaker(device.Name, namesOffered))
             {
                 continue;
             }

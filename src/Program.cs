@@ -115,9 +115,9 @@ if (fake || demo)
         return ReportUsageError(e.Message);
     }
 
-    if (fakeOptions.ProgressAfterMs is { } msEff)
+    if (fakeOptions.ProgressAfterMs is { } afterMs)
     {
-        progressAfter = TimeSpan.FromMilliseconds(msEff);
+        progressAfter = TimeSpan.FromMilliseconds(afterMs);
     }
 
     FakeBackend inner = new FakeBackend(fakeOptions, logSync);

@@ -149,12 +149,12 @@ public sealed class TextLayer : IOcrEngine
             var right = chars.Max(word => word.Bounds.Item1 + word.Bounds.Item3);
             // The line itself is moved by the shift at its middle.
             var centerX = (inPage.Min(word => word.Left) + inPage.Max(word => word.Left + word.Width)) / 2;
-            var top2 = Pixels((top + Place(centerX, top + lineHeight / 2).y) * scaleY);
+            var lineTop = Pixels((top + Place(centerX, top + lineHeight / 2).y) * scaleY);
             // The bottom is kept at least one pixel below the top even when the turn would bring
             // the foot above it.
-            var bottom = Math.Max(top2 + 1, Pixels((foot + Place(centerX, foot).y) * scaleY));
+            var bottom = Math.Max(lineTop + 1, Pixels((foot + Place(centerX, foot).y) * scaleY));
             paragraphs.Add(new(string.Join(' ', inPage.Select(word => word.Text)), tesseract, false,
-                (left, top2, right - left, Math.Max(1, Pixels(lineHeight * scaleY))), bottom, 0, chars.ToImmutable()));
+                (left, lineTop, right - left, Math.Max(1, Pixels(lineHeight * scaleY))), bottom, 0, chars.ToImmutable()));
             words.AddRange(chars);
 
             // How far a point moves when it is turned by the line's turn about the middle of
