@@ -247,7 +247,7 @@ public static partial class DeviceMerger
     {
         string name = wiaName.TrimEnd();
         // Without the suffix, the name is returned untrimmed.
-        return name?.EndsWith(" LAN", StringComparison.OrdinalIgnoreCase) == true ? name[..^" LAN".Length] : wiaName;
+        return name.EndsWith(" LAN", StringComparison.OrdinalIgnoreCase) ? name[..^" LAN".Length] : wiaName;
     }
 
     /// <summary>

@@ -22,7 +22,7 @@ namespace ZentaRio.Bridge;
 public sealed record FakeOptions(
     FeederState Feeder = FeederState.Loaded, ErrorCode? Fail = null,
     int PageDelayMs = 400, int LogBytesPerPage = 0, bool Duplex = false,
-    int Sheets = 3, int? ProgressAfterMs = null
+    int Sheets = FakeBackend.FeederSheetCount, int? ProgressAfterMs = null
 )
 {
     /// <summary>
@@ -112,10 +112,7 @@ public sealed record FakeOptions(
 /// </summary>
 public sealed class FakeBackend : IScanBackend
 {
-    /// <summary>
-    /// Set once in the constructor; the shown code never reassigns it.
-    /// </summary>
-    private FakeOptions options;
+    private readonly FakeOptions options;
     private readonly TextWriter log;
 
     public FakeBackend(FakeOptions options, TextWriter log)

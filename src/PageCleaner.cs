@@ -31,7 +31,7 @@ public sealed class PageCleaner
     /// </summary>
     public const double StraightEnoughDegrees = 0.3;
 
-    private System.IO.TextWriter _log;
+    private TextWriter _log;
 
     public PageCleaner(TextWriter log)
     {
@@ -117,5 +117,5 @@ public sealed class PageCleaner
             return PageFinding.Untouched;
         }
     }
-    private readonly NAPS2.Images.ImageContext _images;
+    private readonly ImageContext _images;
 }

@@ -15,7 +15,7 @@ namespace ZentaRio.Bridge;
 /// </remarks>
 public sealed class PageTurner
 {
-    private System.IO.TextWriter _log;
+    private TextWriter _log;
 
     // JPEG quality of a turned copy.
     private const int TurnedQuality = 95;

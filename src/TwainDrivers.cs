@@ -56,7 +56,7 @@ public sealed class TwainDrivers : IDisposable
     /// The TWAIN drivers of this computer, or null when this is not Windows or the worker is
     /// missing next to the bridge.
     /// </summary>
-    public static TwainDrivers? CreateDefault(TextWriter log, Microsoft.Extensions.Logging.ILogger sdkLog)
+    public static TwainDrivers? CreateDefault(TextWriter log, ILogger sdkLog)
     {
         if (!OperatingSystem.IsWindows())
             return null;
@@ -284,7 +284,7 @@ internal sealed class WorkerTwainStack : ITwainStack, IDisposable
     /// <summary>The current scan's end, completed when the scan ends and already completed when there is none.</summary>
     TaskCompletionSource _idle = Completed();
 
-    public WorkerTwainStack(Microsoft.Extensions.Logging.ILogger sdkLog, TextWriter log)
+    public WorkerTwainStack(ILogger sdkLog, TextWriter log)
     {
         _log = log;
         _context = new(ImageContextFactory.Create()) { Logger = sdkLog };
